@@ -10,13 +10,13 @@ namespace HSFrameWork.Common
 	{
 		/// <summary>
 		/// Each value is read from app config on every access, with the given default when it is
-		/// absent.
+		/// absent. The log store set by AliCloudLogBasicBooter.Do comes before the config.
 		/// </summary>
 		public virtual        string  EndPoint             => LoadSave.SafeLoadAppConfig("AliCloudLog.EndPoint", "cn-shenzhen.log.aliyuncs.com");
 		public virtual        string  AccesskeyId          => LoadSave.SafeLoadAppConfig("AliCloudLog.AccesskeyId", "YOUR_ACCESS_KEY_ID");
 		public virtual        string  AccessKey            => LoadSave.SafeLoadAppConfig("AliCloudLog.AccessKey", "YOUR_ACCESS_KEY_SECRET");
 		public virtual        string  Project              => LoadSave.SafeLoadAppConfig("AliCloudLog.Project", "YOUR_PROJECT");
-		public virtual        string  LogStore             => LoadSave.SafeLoadAppConfig("AliCloudLog.LogStore", "YOUR_LOGSTORE");
+		public virtual        string  LogStore             => HSFrameWork.LogBoard.AliLogHelper.LogStoreOverrided ?? LoadSave.SafeLoadAppConfig("AliCloudLog.LogStore", "YOUR_LOGSTORE");
 	}
 
 	public class DefaultALiCloudLogSourceAgent : IALiCloudLogSourceAgent {

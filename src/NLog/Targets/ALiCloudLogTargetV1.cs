@@ -129,7 +129,7 @@ namespace NLog.Targets
 		{
 			output($"InternalLogUsingMini: {ALiCloudLogTargetV1Config.InternalLogUsingMini}");
 			output("PostExceptionFile: "+ALiCloudLogTargetV1Config.PostExceptionFile);
-			output(_WriteLog.Select(x=>$"{(x.PostLocal?"Post":"Local")}\t{x.Time:yyyy/MM/dd HH:mm:ss.fff}\t{x.LogCount}\t{(x.PostLocal?"":(x.Success?"成功":"失败"))}").ToList().JoinC("\r\n"));
+			output(_WriteLog.Select(x=>$"{(x.PostLocal?"Post":"Local")}\t{x.Time:yyyy/MM/dd HH:mm:ss.fff}\t{x.LogCount}\t{(x.PostLocal?(x.Success?"成功":"失败"):"")}").ToList().JoinC("\r\n"));
 		}
 
 
@@ -208,6 +208,8 @@ namespace NLog.Targets
 			// While suspended, batches are kept rather than dropped, and they keep building up
 			// until the suspension ends.
 			if (ALiCloudLogTargetV1Config.Suspended) return false;
+			// _WriteLog keeps the newest 100 posts: the oldest row makes room for the one below.
+			if (ALiCloudLogTargetV1Config.EnableWriteLog && _WriteLog.Count >= 100) _WriteLog.Dequeue();
 
 			try
 			{
@@ -218,8 +220,6 @@ namespace NLog.Targets
 				var response=
 				_LogClient.PutLogs(putLogsRequest.Value);
               
-                // _WriteLog is only ever enqueued and never dequeued here, so it grows with every
-                // post while EnableWriteLog is set.
                 if (ALiCloudLogTargetV1Config.EnableWriteLog)   _WriteLog.Enqueue(new WriteLog(true, DateTime.Now, putLogsRequest.Value.LogItems.Count,
 					true));
                 if (ALiCloudLogTargetV1Config.InternalLogUsingMini) Mini.Info("ALiYunLog PutLog成功, {0}个日志。", putLogsRequest.Value.LogItems.Count);

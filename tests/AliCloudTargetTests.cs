@@ -74,6 +74,13 @@ namespace HSFrameWork.AliLog.Tests
 			foreach (var key in new[] { "logger", "app", "sysuser", "logtime" })
 				Assert.All(items, x => Assert.True(x[key].Visible(), key));
 			Assert.True(int.Parse(items[0]["seq"]) < int.Parse(items[1]["seq"]));
+			// NLog hears back from each event, in Fake mode too.
+			var target = logger.Factory.Configuration.FindTargetByName("ali");
+			var continued = new List<Exception>();
+			target.WriteAsyncLogEvent(LogEventInfo.Create(LogLevel.Info, "test", "three").WithContinuation(continued.Add));
+			ALiCloudLogTargetV1Config.Fake = true;
+			target.WriteAsyncLogEvent(LogEventInfo.Create(LogLevel.Info, "test", "four").WithContinuation(continued.Add));
+			Assert.Equal(new Exception[] { null, null }, continued);
 		}
 
 		[Fact]

@@ -58,7 +58,7 @@ namespace NLog.Targets
 			{
 				Value = v;
 				// SeqId is taken from a static counter, so it is shared by all target instances.
-				SeqId = _SendSeq++;
+				SeqId = System.Threading.Interlocked.Increment(ref _SendSeq) - 1;
 			}
 		}
 
@@ -159,13 +159,15 @@ namespace NLog.Targets
 
 		protected override void Write(IList<AsyncLogEventInfo> logEvents)
 		{
-			// In Fake mode events are discarded before being counted.
-			if (ALiCloudLogTargetV1Config.Fake) return;
+			// In Fake mode events are discarded before being counted. Every event is reported as
+			// written, also when its batch is held for a retry.
+			if (ALiCloudLogTargetV1Config.Fake) { foreach (var logEvent in logEvents) logEvent.Continuation(null); return; }
 			AliLogHelper.PostCount++;
 			if (logEvents.Count<=0) return;
 			BeforeAddEvents();
 			AddLogEvents(logEvents);
 			PostLogEvents();
+			foreach (var logEvent in logEvents) logEvent.Continuation(null);
 		}
 
 		private void BeforeAddEvents()

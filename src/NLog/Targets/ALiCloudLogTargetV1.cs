@@ -38,12 +38,12 @@ namespace NLog.Targets
 			public int LogCount;
 
 			public bool Success;
-			public WriteLog(bool a, DateTime b, int c, bool d)
+			public WriteLog(bool postLocal, DateTime time, int logCount, bool success)
 			{
-				PostLocal = a;
-				Time = b;
-				LogCount = c;
-				Success = d;
+				PostLocal = postLocal;
+				Time = time;
+				LogCount = logCount;
+				Success = success;
 			}
 		}
 

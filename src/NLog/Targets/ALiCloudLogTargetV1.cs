@@ -28,7 +28,7 @@ namespace NLog.Targets
 
 		private string _CurrentMonoMemUse;
 		private LogClient _LogClient;
-		private static readonly DateTime _Birtyday;
+		private static readonly DateTime _Birthday;
 		private static readonly string _DeviceId;
 
 		public  class WriteLog
@@ -69,7 +69,7 @@ namespace NLog.Targets
 		{
 			_HSPlatformSupport = Container.TryResolve<IHSPlatformSupport>();
 			 _WriteLog=new Queue<WriteLog>(100);
-			_Birtyday = DateTime.UtcNow;
+			_Birthday = DateTime.UtcNow;
 			_DeviceId = PlatformAware.DeviceId;
 		}
 
@@ -199,13 +199,13 @@ namespace NLog.Targets
 				// are never sent ahead of an earlier one that failed, and the failed one waits for
 				// the next Write call.
 				if (!(_LogRequests[_LogRequests.Count - 1].Value.LogItems.Count > 0)) return;
-				if (!PostLogRequst(_LogRequests[_LogRequests.Count - 1])) return;
+				if (!PostLogRequest(_LogRequests[_LogRequests.Count - 1])) return;
 				_LogRequests.RemoveAt(_LogRequests.Count - 1);
 			}
 
 		}
 
-		private bool PostLogRequst(PutLogsRequestEx putLogsRequest)
+		private bool PostLogRequest(PutLogsRequestEx putLogsRequest)
 		{
 			// While suspended, batches are kept rather than dropped, and they keep building up
 			// until the suspension ends.
@@ -260,7 +260,7 @@ namespace NLog.Targets
 			if (_DeviceId != null) item.PushBack("deviceid", _DeviceId);
 			// Process age is measured from the UTC time the static constructor ran. For example,
 			// an event 90.5 s after start gives exeageint "90".
-			var t = timeStamp.ToUniversalTime() - _Birtyday;
+			var t = timeStamp.ToUniversalTime() - _Birthday;
 			item.PushBack("exeage", t.FormatTimeSpanShort());
 			item.PushBack("exeageint", ((int)t.TotalSeconds).ToString());
 			item.PushBack("mem", _CurrentMonoMemUse);

@@ -18,12 +18,11 @@ namespace HSFrameWork.AliLog {
         public static List<QueriedLog> DoGetList(string store, string start, string end, string query, int page,
             int pageSize, bool reverse)
         {
-            var cult = System.Globalization.CultureInfo.InvariantCulture;
+            var cult = CultureInfo.InvariantCulture;
             // Both bounds must match "yyyy-MM-dd HH:mm:ss" exactly, otherwise a FormatException is
             // thrown.
-            var start2 = DateTime.ParseExact(start, DateTimeFormatString, cult);
-            var end2 = DateTime.ParseExact(end, DateTimeFormatString, cult);
-            return DoGetList(store, start2, end2, query, page, pageSize, reverse);
+            return DoGetList(store, DateTime.ParseExact(start, DateTimeFormatString, cult),
+                DateTime.ParseExact(end, DateTimeFormatString, cult), query, page, pageSize, reverse);
         }
 
         public static List<QueriedLog> DoGetList(string store, DateTime start, DateTime end,
@@ -52,10 +51,9 @@ namespace HSFrameWork.AliLog {
         public static GetLogsResponse Do(string store, string start, string end, string query,
             int offset, int lines, bool reverse)
         {
-            var cult = System.Globalization.CultureInfo.InvariantCulture;
-            var start2 = DateTime.ParseExact(start, DateTimeFormatString, cult);
-            var end2 = DateTime.ParseExact(end, DateTimeFormatString, cult);
-            return Do(store, start2, end2, query, offset, lines, reverse);
+            var cult = CultureInfo.InvariantCulture;
+            return Do(store, DateTime.ParseExact(start, DateTimeFormatString, cult),
+                DateTime.ParseExact(end, DateTimeFormatString, cult), query, offset, lines, reverse);
         }
 
         public static GetLogsResponse Do(string store, DateTime start, DateTime end,

@@ -219,7 +219,6 @@ namespace NLog.Targets
 				// well as the one that succeeds.
 				putLogsRequest.PostCount++;
 				if (ALiCloudLogTargetDevTrigger.EnumPutLogException) throw new Exception("相逢何必曾相识");
-				var response=
 				_LogClient.PutLogs(putLogsRequest.Value);
               
                 if (ALiCloudLogTargetV1Config.EnableWriteLog)   _WriteLog.Enqueue(new WriteLog(true, DateTime.Now, putLogsRequest.Value.LogItems.Count,
